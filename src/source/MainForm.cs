@@ -586,7 +586,7 @@ public sealed class MainForm : Form
     get { int i = Copyright.IndexOf("SOLTAVEX", StringComparison.OrdinalIgnoreCase); return i >= 0 ? new LinkArea(i, Copyright.Length - i) : new LinkArea(0, Copyright.Length); }
   }
 
-  static void OpenWebsite()
+  internal static void OpenWebsite()
   {
     try { Process.Start(new ProcessStartInfo(Website) { UseShellExecute = true }); }
     catch (Exception ex) { MessageBox.Show("Could not open " + Website + ".\r\n\r\n" + ex.Message, "HidTester", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
