@@ -20,6 +20,10 @@ sealed class MouseState
     const double RateWindowMs = 100;
 
     public readonly MouseButton[] Buttons = [new("Left"), new("Right"), new("Middle"), new("Back"), new("Forward")];
+    static readonly ushort[] DownFlags = [Native.RI_MOUSE_LEFT_BUTTON_DOWN, Native.RI_MOUSE_RIGHT_BUTTON_DOWN,
+        Native.RI_MOUSE_MIDDLE_BUTTON_DOWN, Native.RI_MOUSE_BUTTON_4_DOWN, Native.RI_MOUSE_BUTTON_5_DOWN];
+    static readonly ushort[] UpFlags = [Native.RI_MOUSE_LEFT_BUTTON_UP, Native.RI_MOUSE_RIGHT_BUTTON_UP,
+        Native.RI_MOUSE_MIDDLE_BUTTON_UP, Native.RI_MOUSE_BUTTON_4_UP, Native.RI_MOUSE_BUTTON_5_UP];
     public readonly List<ChatterEvent> Chatter = [];
     public int WheelUp, WheelDown, TiltLeft, TiltRight;
     public double PeakRateHz;
@@ -33,11 +37,10 @@ sealed class MouseState
     public List<string> Handle(ushort flags, ushort buttonFlags, short buttonData, int dx, int dy, double ms)
     {
         var notes = new List<string>();
-        // RI_MOUSE_LEFT_BUTTON_DOWN is bit 0 and its UP bit 1; each next button sits two bits higher
         for (int i = 0; i < Buttons.Length; i++)
         {
             var b = Buttons[i];
-            if ((buttonFlags & (1 << 2 * i)) != 0 && !b.Down)
+            if ((buttonFlags & DownFlags[i]) != 0 && !b.Down)
             {
                 b.Down = true;
                 b.Presses++;
@@ -55,7 +58,7 @@ sealed class MouseState
                 }
                 notes.Add("Mouse  " + b.Name + " button" + note);
             }
-            if ((buttonFlags & (2 << 2 * i)) != 0)
+            if ((buttonFlags & UpFlags[i]) != 0)
             {
                 b.Down = false;
                 b.LastUpMs = ms;
