@@ -376,7 +376,7 @@ namespace HidTester
             x.Axes[5].Add(0.8, (long)(255 * 0.8));
             foreach (var s in x.Sticks) s.Add(x.Axes[s.AxisX].Value, x.Axes[s.AxisY].Value);
             int b2 = (int)(t * 3);
-            for (int b = 0; b < 16; b++) SetButton(x, b, b < 12 && b == b2 % 12 || b == 12);
+            for (int b = 0; b < 16; b++) SetButton(x, b, b < 11 && b == b2 % 11 || b == 12);
             x.Pov = DpadToPov((ushort)(1 << (b2 % 4)));
             MarkPov(x);
 

@@ -13,7 +13,7 @@ namespace HidTester
                     case 0x83: return "Wake";
                     case 0xA8: return "Hibernate";
                     case 0xC6: return "Airplane mode";
-                    case 0xCB: return "Do not disturb";
+                    case 0x9B: return "Do not disturb";
                     default: return "System 0x" + usage.ToString("X2");
                 }
 
@@ -51,7 +51,7 @@ namespace HidTester
                 case 0x196: return "Browser";
                 case 0x19C: return "Log off";
                 case 0x19E: return "Lock";
-                case 0x1A2: return "Task manager";
+                case 0x1A1: return "Task manager";
                 case 0x1AE: return "Keyboard layout";
                 case 0x1B6: return "Images";
                 case 0x1B7: return "Music";
@@ -74,7 +74,7 @@ namespace HidTester
                 case 0x22A: return "Favorites";
                 case 0x22D: return "Zoom +";
                 case 0x22E: return "Zoom -";
-                case 0x23A: return "Full screen";
+                case 0x230: return "Full screen";
                 case 0x279: return "Redo";
                 case 0x289: return "Reply";
                 case 0x28B: return "Forward mail";

@@ -149,7 +149,7 @@ public sealed class MainForm : Form
       if (_autoReport is not null)
       {
         var t = new System.Windows.Forms.Timer { Interval = 1500 };
-        t.Tick += (_, _) => { t.Stop(); WriteReport(_autoReport); Close(); };
+        t.Tick += (_, _) => { t.Stop(); if (!WriteReport(_autoReport)) Environment.ExitCode = 1; Close(); };
         t.Start();
       }
     };

@@ -92,6 +92,15 @@ namespace HidTester.Tests
             Assert.True(p.PovSeen[2]);
         }
 
+        [Fact]
+        public void TheDemoPadPressesNoButtonInTheGap()
+        {
+            _pads.Demo = true;
+            var clock = Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < 4100) { _pads.Poll(); Thread.Sleep(50); }   // every step of the button cycle
+            Assert.Equal(0, _pads.Pads[0].Presses[Array.IndexOf(Controllers.XButtonNames, "")]);
+        }
+
         [DllImport("libc")] static extern int dup(int fd);
         [DllImport("libc")] static extern int dup2(int fd, int to);
         [DllImport("libc")] static extern int open(string path, int flags, int mode);

@@ -79,6 +79,15 @@ namespace HidTester.Tests
         }
 
         [Fact]
+        public void HidControlsAreNamedByTheirUsage()
+        {
+            _kb.HandleUsage(0x01, 0x9B, true, "");
+            _kb.HandleUsage(0x0C, 0x1A1, true, "");
+            _kb.HandleUsage(0x0C, 0x230, true, "");
+            Assert.Equal(new[] { "Do not disturb", "Task manager", "Full screen" }, _kb.Extra.Values.Select(x => x.Label));
+        }
+
+        [Fact]
         public void ReleaseAllAndReset()
         {
             Press(0x45, 0x12, 0, 80);

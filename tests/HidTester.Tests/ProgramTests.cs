@@ -34,6 +34,21 @@ namespace HidTester.Tests
         }
 
         [Fact]
+        public void AReportThatCannotBeWrittenEndsWithExitCodeOne()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "hidtester-missing-" + Guid.NewGuid(), "out.html");
+            try
+            {
+                typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--report", path } });
+                Assert.Equal(1, Environment.ExitCode);
+            }
+            finally
+            {
+                Environment.ExitCode = 0;
+            }
+        }
+
+        [Fact]
         public void VerdictNamesChatterThenNothingTestedThenNoFaults()
         {
             var d = new ReportData { Started = DateTime.Now, Generated = DateTime.Now };
