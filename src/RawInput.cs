@@ -58,11 +58,11 @@ namespace HidTester
             if (type == Native.RIM_TYPEMOUSE)
             {
                 ushort flags = BitConverter.ToUInt16(_buffer, data);
-                ushort buttonData = BitConverter.ToUInt16(_buffer, data + 4);
-                short dy = BitConverter.ToInt16(_buffer, data + 6);
-                int dx = BitConverter.ToInt32(_buffer, data + 12);
-                int extra = BitConverter.ToInt32(_buffer, data + 16);
-                if (Mouse != null) Mouse(flags, buttonData, dy, dx, extra, device);
+                ushort buttonFlags = BitConverter.ToUInt16(_buffer, data + 4);
+                short buttonData = BitConverter.ToInt16(_buffer, data + 6);
+                int lastX = BitConverter.ToInt32(_buffer, data + 12);
+                int lastY = BitConverter.ToInt32(_buffer, data + 16);
+                if (Mouse != null) Mouse(flags, buttonFlags, buttonData, lastX, lastY, device);
             }
             else if (type == Native.RIM_TYPEHID)
             {
