@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Linq;
 using System.Windows.Forms;
 
 // Everything the tool knows about one controller, drawn as pictures instead of numbers.
@@ -43,7 +45,7 @@ namespace HidTester
                 Look.DrawText(g, head, fh, pad.Connected ? Look.OnDark : Look.Alarm,
                     new RectangleF(m, m, Width - 2 * m, 26 * s), StringAlignment.Near, StringAlignment.Center);
                 string sub = pad.Kind + (pad.Battery.Length > 0 ? "  -  battery: " + pad.Battery : "") +
-                    string.Format("  -  buttons tested {0} of {1}", pad.ButtonsTested, System.Linq.Enumerable.Count(pad.ButtonNames, n => n.Length > 0));
+                    string.Format("  -  buttons tested {0} of {1}", pad.ButtonsTested, pad.ButtonNames.Count(n => n.Length > 0));
                 Look.DrawText(g, sub, fxs, Look.OnDarkMuted,
                     new RectangleF(m, m + 26 * s, Width - 2 * m, 18 * s), StringAlignment.Near, StringAlignment.Center);
 
@@ -116,16 +118,16 @@ namespace HidTester
             // where the stick has been - a rotation along the rim draws the geometry
             if (st.Filled >= 3)
             {
-                var pts = new System.Collections.Generic.List<PointF>();
-                for (int i = 0; i < 72; i++)
+                var pts = new List<PointF>();
+                for (int i = 0; i < StickTrace.Buckets; i++)
                 {
                     if (st.Radius[i] <= 0) continue;
-                    double a = (i + 0.5) / 72 * 2 * Math.PI - Math.PI;
+                    double a = (i + 0.5) / StickTrace.Buckets * 2 * Math.PI - Math.PI;
                     pts.Add(new PointF(cx + (float)(Math.Cos(a) * st.Radius[i] * rad),
                                        cy - (float)(Math.Sin(a) * st.Radius[i] * rad)));
                 }
                 using (Pen p = new Pen(Look.WorksEdge, 1.5f * k))
-                    if (st.Filled == 72) g.DrawPolygon(p, pts.ToArray());
+                    if (st.Filled == StickTrace.Buckets) g.DrawPolygon(p, pts.ToArray());
                     else foreach (PointF q in pts) g.FillEllipse(Brushes.MediumSeaGreen, q.X - 1.5f * k, q.Y - 1.5f * k, 3 * k, 3 * k);
             }
 
@@ -136,7 +138,7 @@ namespace HidTester
             double err = st.CircularityError;
             double mag = Math.Sqrt(ax.Value * ax.Value + ay.Value * ay.Value);
             string nums = string.Format("X {0:+0.000;-0.000; 0.000}   Y {1:+0.000;-0.000; 0.000}", ax.Value, ay.Value);
-            string round = double.IsNaN(err) ? string.Format("Rotate along the edge: {0} % traced", st.Filled * 100 / 72)
+            string round = double.IsNaN(err) ? string.Format("Rotate along the edge: {0} % traced", st.Filled * 100 / StickTrace.Buckets)
                                              : string.Format("Circularity error {0:0.0} %", err * 100);
             Look.DrawText(g, nums, small, Look.OnDark, new RectangleF(r.X, r.Bottom + 4 * k, r.Width + 20 * k, 16 * k), StringAlignment.Near, StringAlignment.Center);
             Look.DrawText(g, round, small, double.IsNaN(err) ? Look.OnDarkMuted : (err > 0.12 ? Look.Alarm : Look.WorksEdge),
@@ -214,10 +216,10 @@ namespace HidTester
                 RectangleF key = new RectangleF(x, y, w, h);
                 var c = Look.State(pad.Buttons[i], pad.Presses[i] > 0, false);
                 using (GraphicsPath path = Look.Rounded(key, h / 2f))
-                using (SolidBrush b = new SolidBrush(c.Item1))
-                using (Pen p = new Pen(c.Item2, 1 * k))
+                using (SolidBrush b = new SolidBrush(c.Fill))
+                using (Pen p = new Pen(c.Edge, 1 * k))
                 { g.FillPath(b, path); g.DrawPath(p, path); }
-                Look.DrawText(g, name, fb, c.Item3, key, StringAlignment.Center, StringAlignment.Center);
+                Look.DrawText(g, name, fb, c.Text, key, StringAlignment.Center, StringAlignment.Center);
                 x += w + gap;
             }
         }
