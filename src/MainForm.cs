@@ -518,7 +518,7 @@ public sealed class MainForm : Form
     };
     try
     {
-      ReportBuilder.MainFormVersion = VersionText;
+      ReportBuilder.AppVersion = VersionText;
       ReportBuilder.AppCopyright = Copyright;
       File.WriteAllText(path, ReportBuilder.Build(data), new UTF8Encoding(false));
       AddLog("Report saved: " + path);

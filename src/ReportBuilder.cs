@@ -38,7 +38,7 @@ namespace HidTester
             foreach (Pad p in d.Pads) AppendPad(sb, p);
             AppendEvents(sb, d);
 
-            sb.Append("<footer class=\"foot\"><span>HidTester " + Esc(MainFormVersion) + "</span>" +
+            sb.Append("<footer class=\"foot\"><span>HidTester " + Esc(AppVersion) + "</span>" +
                       "<span>Generated " + d.Generated.ToString("yyyy-MM-dd HH:mm", Inv) + "</span>" +
                       "<span><a href=\"https://" + AppSite + "\">" + Esc(AppCopyright) + "</a></span></footer>\n");
             sb.Append("</main>\n</body>\n</html>\n");
@@ -58,7 +58,7 @@ namespace HidTester
             if (chat > 0) {
                 cls = "bad"; icon = "!";
                 head = chat == 1 ? "One chatter event" : chat + " chatter events";
-                detail = "A key or button registered a second press within " + (30.0).ToString("0", Inv) +
+                detail = "A key or button registered a second press within " + KeyboardState.ChatterMs.ToString("0", Inv) +
                          " ms of being released. That is switch bounce - the part is worn or dirty and types or " +
                          "clicks twice.";
             } else if (kb.TotalPresses == 0 && d.Mouse.Tested == 0 && d.Pads.Count == 0) {
@@ -88,7 +88,7 @@ namespace HidTester
             MouseState m = d.Mouse;
 
             sb.Append("<section class=\"stats\">\n");
-            Tile(sb, "Keys tested", string.Format("{0}", kb.TestedMain), string.Format("of {0}", kb.TotalMain));
+            Tile(sb, "Keys tested", kb.TestedMain.ToString(Inv), string.Format("of {0}", kb.TotalMain));
             Tile(sb, "Media keys", kb.TestedMedia.ToString(Inv), "");
             Tile(sb, "Other keys", kb.Extra.Count.ToString(Inv), "");
             Tile(sb, "Most held at once", kb.MaxHeld.ToString(Inv), "keys");
@@ -119,8 +119,8 @@ namespace HidTester
 
             sb.Append("<section class=\"card\">\n  <h2 class=\"chead\">Keyboard</h2>\n");
 
-            sb.Append("  <div class=\"kbd\"><svg viewBox=\"0 0 " + N(22.5 * u) + " " +
-                      N(7.4f * u) + "\" role=\"img\" aria-label=\"Keyboard test map\">\n");
+            sb.Append("  <div class=\"kbd\"><svg viewBox=\"0 0 " + N(KeyLayout.Width * u) + " " +
+                      N(KeyLayout.Height * u) + "\" role=\"img\" aria-label=\"Keyboard test map\">\n");
             foreach (KeyDef k in kb.Keys) {
                 string cls = k.Chatter > 0 ? "key bad" : (k.Presses > 0 ? "key ok" : "key");
                 double x = k.X * u + gap;
@@ -256,7 +256,7 @@ namespace HidTester
 
         // The tool's name and version, so a saved report names the build that
         // produced it and links to the site.
-        public static string MainFormVersion = "v.1.0.0";
+        public static string AppVersion = "v.1.0.0";
         public static string AppCopyright = "(C) SOLTAVEX.NET";
         public const string AppSite = "soltavex.net";
 
