@@ -55,7 +55,7 @@ static class KeyLayout
         var keys = new List<KeyDef>();
 
         // --- media row ---------------------------------------------------
-        var media = new[]
+        var media = new (string Label, int Vk)[]
         {
             ("Mute", 0xAD), ("Vol -", 0xAE), ("Vol +", 0xAF), ("Prev", 0xB1),
             ("Play", 0xB3), ("Stop", 0xB2), ("Next", 0xB0), ("Mail", 0xB4),
@@ -63,9 +63,9 @@ static class KeyLayout
             ("Fwd", 0xA7), ("Reload", 0xA8), ("Halt", 0xA9), ("Search", 0xAA),
             ("Favs", 0xAB), ("Home", 0xAC), ("Sleep", 0x5F),
         };
-        float w = KeyLayout.Width / media.Length;
+        float w = Width / media.Length;
         for (int i = 0; i < media.Length; i++)
-            keys.Add(new KeyDef { Label = media[i].Item1, X = i * w, Y = 0f, W = w, H = 0.8f, Vk = media[i].Item2, Media = true });
+            keys.Add(new KeyDef { Label = media[i].Label, X = i * w, Y = 0f, W = w, H = 0.8f, Vk = media[i].Vk, Media = true });
 
         // --- function row ---------------------------------------------------
         float y = MainTop;

@@ -210,7 +210,7 @@ public sealed class MainForm : Form
     void Place(object _ = null, EventArgs __ = null)
     {
       int x = _support.PreferredWidth;
-      _support.SetBounds(p.ClientSize.Width - x - (P(8)), (P(y0)), x, P(24));
+      _support.SetBounds(p.ClientSize.Width - x - P(8), P(y0), x, P(24));
       _lblStatus.Width = Math.Max(P(120), _support.Left - _lblStatus.Left - P(12));
     }
     int P(int v) => (int)Math.Round(v * _dpiScale);
@@ -550,7 +550,7 @@ public sealed class MainForm : Form
     Push(kb, 0x7C, 100, false, ref ms);            // F13
 
     // a consumer-page key arrives through the HID usage path, not through the VK list
-    kb.HandleUsage(0x0C, 0x006F, true, ""); kb.HandleUsage(0x0C, 0x006F, false, "");
+    kb.HandleUsage(Native.HID_USAGE_PAGE_CONSUMER, 0x006F, true, ""); kb.HandleUsage(Native.HID_USAGE_PAGE_CONSUMER, 0x006F, false, "");
 
     // Left Shift and A left held down
     kb.Handle(new KeyEvent(0xA0, 42, false, false, false, ms));

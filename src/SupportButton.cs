@@ -14,7 +14,7 @@ public sealed class SupportButton : Button
   {
     FlatStyle = FlatStyle.Flat;
     FlatAppearance.BorderSize = 0;
-    ForeColor = Color.FromArgb(192, 57, 43);
+    ForeColor = Look.Alarm;
     Font = new Font("Segoe UI", 9f);
     Cursor = Cursors.Hand;
     TabStop = false;
