@@ -406,8 +406,7 @@ namespace HidTester
         private static void MarkPov(Pad pad)
         {
             if (pad.Pov < 0) return;
-            int idx = ((int)Math.Round(pad.Pov / 4500.0)) % 8;
-            pad.PovSeen[idx] = true;
+            pad.PovSeen[(int)Math.Round(pad.Pov / 4500.0) % 8] = true;
         }
 
         public void UpdateRates(double seconds)
